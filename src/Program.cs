@@ -379,7 +379,8 @@ namespace MDACheck
                 // An empty class GUID with DIGCF_ALLCLASSES lists devices of every class, so the
                 // firmware class is filtered below by comparing classGuid.
                 info = SetupDiGetClassDevsW(ref classGuid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
-                CheckError("SetupDiGetClassDevs");
+                if (info == new IntPtr(-1))
+                    CheckError("SetupDiGetClassDevs");
 
                 SP_DEVINFO_DATA devdata = new SP_DEVINFO_DATA();
                 // cbSize must hold the managed size of SP_DEVINFO_DATA before enumeration, or the
@@ -388,16 +389,18 @@ namespace MDACheck
 
                 for (uint i = 0; ; i++)
                 {
-                    // The return value is ignored, so the end of the list is found only through
-                    // the last Win32 error checked next.
-                    SetupDiEnumDeviceInfo(info, i, out devdata);
-                    if (Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
+                    // The last Win32 error is read only when the call fails: it tells the end of
+                    // the list from other errors.
+                    if (!SetupDiEnumDeviceInfo(info, i, out devdata))
                     {
-                        return null;
+                        if (Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
+                        {
+                            return null;
+                        }
+                        // Any other nonzero error throws, and the finally block still frees the
+                        // device list.
+                        CheckError("SetupDiEnumDeviceInfo");
                     }
-                    // Any other nonzero error throws, and the finally block still frees the device
-                    // list.
-                    CheckError("SetupDiEnumDeviceInfo");
 
                     if (devdata.classGuid == Firmware)
                     {
@@ -539,15 +542,15 @@ namespace MDACheck
                 const UInt32 size = 512;
                 propbuf = Marshal.AllocHGlobal((int)size);
                 proplen = 0;
-                // The call sets proplen to the size the property needs, and only that many bytes
-                // are copied out.
-                SetupDiGetDeviceRegistryPropertyW(info, ref devdata, propId, out proptype, propbuf, size, ref proplen);
-                Byte[] buffer = new Byte[proplen];
-                Marshal.Copy(propbuf, buffer, 0, (int)proplen);
+                // The call sets proplen to the size the property needs; that many bytes are copied
+                // out, at most the buffer's size.
+                bool read = SetupDiGetDeviceRegistryPropertyW(info, ref devdata, propId, out proptype, propbuf, size, ref proplen);
+                Byte[] buffer = new Byte[Math.Min(proplen, size)];
+                Marshal.Copy(propbuf, buffer, 0, buffer.Length);
 
-                // The last error is read after the copy, so the copy must stay free of calls that
-                // change it.
-                int lasterror = Marshal.GetLastWin32Error();
+                // The last error is read only when the call fails, and after the copy, so the copy
+                // must stay free of calls that change it.
+                int lasterror = read ? 0 : Marshal.GetLastWin32Error();
                 if (lasterror == ERROR_INVALID_DATA)
                 {
                     return null;
