@@ -259,12 +259,12 @@ namespace MDACheck
         /// </summary>
         private static void MDACheck()
         {
-            int sleep = 0;
+            int status = 0;
 
             LoadLanguage();
 
             // Layout is line one, a blank line, line two, then line three.
-            string str = str1 + Environment.NewLine + Environment.NewLine + str2 + Environment.NewLine + str3;
+            string message = str1 + Environment.NewLine + Environment.NewLine + str2 + Environment.NewLine + str3;
 
             string ID = GetID();
 
@@ -280,13 +280,13 @@ namespace MDACheck
                 {
                     // Convert.ToInt32 accepts the boxed registry value; a value that cannot
                     // convert throws here.
-                    sleep = Convert.ToInt32(LastAttemptStatus);
+                    status = Convert.ToInt32(LastAttemptStatus);
                 }
             }
 
-            if (sleep == 6 || sleep == 7)
+            if (status == 6 || status == 7)
             {
-                MessageBox.Show(str);
+                MessageBox.Show(message);
             }
 
         }
