@@ -373,7 +373,6 @@ namespace MDACheck
         {
             Guid classGuid = Guid.Empty;
             IntPtr info = IntPtr.Zero;
-            string result;
             try
             {
                 // An empty class GUID with DIGCF_ALLCLASSES lists devices of every class, so the
@@ -417,18 +416,17 @@ namespace MDACheck
 
                         if (value != null)
                         {
-                            int status = new Int32();
-                            int problem = new Int32();
+                            int status = 0;
+                            int problem = 0;
 
                             // The node status itself is unused; a successful call is only taken as
                             // a sign that the device node exists.
                             if (CM_Get_DevNode_Status(ref status, ref problem, devdata.devInst, 0) == CR_SUCCESS)
                             {
-                               // Takes 38 characters from index 9, the length of a GUID in braces,
-                               // so the hardware ID must be at least 47 characters or this throws.
-                               // The result names the ESRT subkey read by MDACheck.
-                               result = value.Substring(9, 38);
-                                return result;
+                                // Takes 38 characters from index 9, the length of a GUID in braces,
+                                // so the hardware ID must be at least 47 characters or this throws.
+                                // The result names the ESRT subkey read by MDACheck.
+                                return value.Substring(9, 38);
                             }
                         }
                     }
