@@ -297,7 +297,7 @@ namespace MDACheck
         /// </summary>
         private static void LoadLanguage()
         {
-            lang = System.Globalization.CultureInfo.CurrentCulture.Name.ToLower();
+            lang = CultureInfo.CurrentCulture.Name.ToLower();
             // Matching is by substring and in this order, so any name containing "en" becomes
             // en-us before later checks run, and unmatched names fall back to en-us.
             if (lang.Contains("en"))
