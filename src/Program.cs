@@ -357,11 +357,11 @@ namespace MDACheck
         /// Looks up a key in the current language section of mtlanguage.ini, which must sit next to
         /// the executable.
         /// </summary>
-        public static string Translation(string Text)
+        public static string Translation(string key)
         {
             path = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "\\mtlanguage.ini";
             // Values longer than the buffer size are cut off to fit.
-            GetPrivateProfileString(lang, Text, Default, outStr, Size, path);
+            GetPrivateProfileString(lang, key, Default, outStr, Size, path);
             return outStr.ToString();
         }
 
